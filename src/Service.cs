@@ -83,18 +83,7 @@ namespace NoahServerService
         {
             try
             {
-                string exePath = Assembly.GetExecutingAssembly().Location + ".config";
-                // The format has only one placeholder, so the second argument is ignored and the
-                // file name is always Noah.exe.config under the CommonApplicationData folder.
-                string programDataConf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Format("HNPProduction{0}Noah_Server{0}Noah.exe.config", Path.DirectorySeparatorChar, Path.GetFileName(exePath)));
-
-                FileInfo fiProgCfg = new FileInfo(programDataConf);
-                // A config file in the common data folder takes priority, and the config file
-                // beside the executable is used only when it is missing.
-                if (!fiProgCfg.Exists)
-                {
-                    fiProgCfg = new FileInfo(exePath);
-                }
+                FileInfo fiProgCfg = NoahServerCore.ServerConfig.ConfigFile();
 
                 // When neither file exists, logging and settings stay at their defaults and no
                 // error is reported.
