@@ -26,16 +26,40 @@ namespace NoahServerService
         /// <summary>
         /// Acquires only one instance across all user sessions.
         /// </summary>
-        /// <returns></returns>
+        /// <returns>Whether the calling thread now holds the mutex.</returns>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        protected static bool AcquireMutex() => true;
+        protected static bool AcquireMutex()
+        {
+            if (serverHostMutex == null)
+            {
+                serverHostMutex = new Mutex(false, @"Global" + ServerPrefs.ServerServiceName);
+            }
+
+            bool acquired;
+            try
+            {
+                acquired = serverHostMutex.WaitOne(0);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The instance that held it ended without releasing it, and this thread holds it now.
+                acquired = true;
+            }
+            serverHosting |= acquired;
+            return acquired;
+        }
 
         /// <summary>
-        /// Releases the mutex lock.
+        /// Releases the mutex lock. Must be called on the thread that acquired it.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected static void ReleaseMutex()
         {
+            if (serverHosting)
+            {
+                serverHosting = false;
+                serverHostMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -44,6 +68,8 @@ namespace NoahServerService
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void Dispose()
         {
+            ReleaseMutex();
+            GC.SuppressFinalize(this);
         }
     }
 }

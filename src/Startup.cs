@@ -16,6 +16,9 @@ namespace NoahServerService
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Configuration(IAppBuilder appBuilder)
         {
+            var config = new HttpConfiguration();
+            config.Routes.MapHttpRoute("DefaultApi", "api/{controller}/{id}", new { id = RouteParameter.Optional });
+            appBuilder.UseWebApi(config);
         }
     }
 }
