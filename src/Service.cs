@@ -404,8 +404,6 @@ namespace NoahServerService
             catch (Exception ex)
             {
                 // If the mutex was never acquired, the error is treated as a second instance.
-                // Because AcquireMutex always returns true, this depends only on what the host
-                // sets in the flag.
                 if (!ServerHost.MutexAquired)
                 {
                     //fallback to manual for now - no double instances allowed
