@@ -26,6 +26,12 @@ namespace NoahServerService.TLS
         public PrivateCAConfig(string rootSubjectName, string rootFilename, string rootPassphraseFilename,
             string srvCertSubjectName, string srvCertFilename, string srvCertPassphraseFilename)
         {
+            this.rootSubjectName = rootSubjectName;
+            this.rootFilename = rootFilename;
+            this.rootPassphraseFilename = rootPassphraseFilename;
+            this.srvCertSubjectName = srvCertSubjectName;
+            this.srvCertFilename = srvCertFilename;
+            this.srvCertPassphraseFilename = srvCertPassphraseFilename;
         }
 
         /// <summary>
@@ -34,9 +40,8 @@ namespace NoahServerService.TLS
         /// <value>The name of the root subject.</value>
         internal string RootSubjectName
         {
-            // The getter returns null, so a caller that needs a subject name gets null here.
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => null;
+            get => rootSubjectName;
         }
 
         /// <summary>
@@ -45,9 +50,8 @@ namespace NoahServerService.TLS
         /// <value>The name of the root file.</value>
         internal string RootFilename
         {
-            // A null value from this getter must be handled before it is used as a path.
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => null;
+            get => rootFilename;
         }
 
         /// <summary>
@@ -56,10 +60,8 @@ namespace NoahServerService.TLS
         /// <value>The name of the root passphrase file.</value>
         internal string RootPassphraseFilename
         {
-            // The getter returns null, so any caller that opens the passphrase file must check for
-            // null first.
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => null;
+            get => rootPassphraseFilename;
         }
 
 
@@ -70,7 +72,7 @@ namespace NoahServerService.TLS
         internal string SrvCertSubjectName
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => null;
+            get => srvCertSubjectName;
         }
 
         /// <summary>
@@ -79,10 +81,8 @@ namespace NoahServerService.TLS
         /// <value>The name of the SRV cert file.</value>
         internal string SrvCertFilename
         {
-            // The getter returns null, so callers need a null check before using the value as a
-            // path.
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => null;
+            get => srvCertFilename;
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace NoahServerService.TLS
         internal string SrvCertPassphraseFilename
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => null;
+            get => srvCertPassphraseFilename;
         }
     }
 }

@@ -80,7 +80,7 @@ namespace NoahServerService.TLS
             Debug.Assert(line.StartsWith(prefix));
 
             // e.g. [7056f1de7db5d1ec3624120167d7b27c40d71d40]
-            return line.Substring(prefix.Length);
+            return line.Substring(prefix.Length).TrimStart(' ', ':');
         }
 
         static Guid ParseAppId ( string line )

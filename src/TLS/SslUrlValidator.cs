@@ -38,12 +38,7 @@ namespace NoahServerService.TLS
                 return new SslEntry[0];
             }
 
-            var blocks = output.SplitIntoBlocks();
-            return
-                (from block in blocks
-                 let x = SslEntry.Parse(block)
-                 where !string.IsNullOrEmpty(x.IpPort)
-                 select x).ToArray();
+            return output.ParseSslEntries().ToArray();
         }
 
         public override bool VerifyPortIsBound( ushort port )
@@ -143,8 +138,8 @@ namespace NoahServerService.TLS
         private void BindCertificate ( string thumbprint, ushort port )
         {
             Info($"Bind certificate {thumbprint} on port {port}");
-            // Up to 5 attempts. Exit code 183 restarts the loop so the existing binding is cleared
-            // first. Any other non-zero code throws on the first attempt.
+            // Up to 5 attempts. Exit code 183 clears the existing binding and restarts the loop.
+            // Any other non-zero code throws on the first attempt.
             for ( int i = 0 ; i < 5 ; ++i ) {
                 try {
                     // IsBound uses the snapshot taken at construction, so a binding created after
@@ -170,6 +165,7 @@ namespace NoahServerService.TLS
                     if ( result.ExitCode == 183 ) {
                         //[D] 이전에 이미 바인드 되어 있는 것에 대한 에러 코드.
                         //    기존 바인드 해제후 다시 시도한다.
+                        ClearPortBind(port);
                         continue;
                     }
 

@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using SystemEvent;
 using SystemEvent.Events;
 using Common.Sys;
+using CommonUtil;
 
 namespace NoahServerService.TLS
 {
@@ -81,11 +82,12 @@ namespace NoahServerService.TLS
                                 status.Stop();
                             }
 
-                            // Start newly applied certificate and server.
+                            // Start newly applied certificate and server. The server file holds the
+                            // expired certificate, so a new one is forced.
                             TLSCertificate.CheckOrCreateCerts(
                                 this.rootSubjectName, this.rootFilename, this.rootPassphraseFilename,
                                 this.srvSubjectName, this.srvCertFilename, this.srvCertPassphraseFilename,
-                                false);
+                                true);
 
                             TLSCertificate.BindCertificate(this.restPortNumber, this.signalRPortNumber);
                             
@@ -162,7 +164,7 @@ namespace NoahServerService.TLS
         {
             // Re-reads the certificate file and refreshes SrvCertNotAfterDateUTC. If the file is
             // missing, this throws and the rest of the tick is abandoned.
-            var serverCert = TLSCertificate.ReadCertificate(srvSubjectName, srvCertFilename, srvCertPassphraseFilename, false);
+            var serverCert = TLSCertificate.ReadCertificate(srvSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, false);
             TLSCertificate.SrvCertNotAfterDateUTC = serverCert.NotAfter.ToUniversalTime();
         }
     }

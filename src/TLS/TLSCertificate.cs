@@ -81,12 +81,12 @@ namespace NoahServerService.TLS
         private static void BindPrivCACert ( string rootSubjectName, string rootFilename, string rootPassphraseFilename, string srvCertSubjectName, string srvCertFilename, string srvCertPassphraseFilename, ushort restPortNumber, ushort signalRPortNumber )
         {
             var tlsCert = new SslUrlValidator();
-            if ( !tlsCert.LoadRootCert(rootSubjectName, rootFilename, rootPassphraseFilename) ) {
+            if ( !tlsCert.LoadRootCert(rootSubjectName, rootFilename.Decrypt(rootPassphraseFilename), rootPassphraseFilename) ) {
                 throw new TLSCertificateException($"Root certificate {rootSubjectName} could not be installed.");
             }
             // The renewal timer is started only after the REST port binds successfully. The expiry
             // date stored is taken from the certificate just bound.
-            if ( !tlsCert.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename, srvCertPassphraseFilename, restPortNumber, out srvCertNotAfterDateUTC) ) {
+            if ( !tlsCert.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, restPortNumber, out srvCertNotAfterDateUTC) ) {
                 throw new TLSCertificateException($"Certificate {srvCertSubjectName} could not be installed.");
             }
 
@@ -96,7 +96,7 @@ namespace NoahServerService.TLS
             // A signalR port of 0 means no second endpoint. Otherwise the same server certificate
             // is bound there too, and srvCertNotAfterDateUTC is overwritten with the same date.
             if ( signalRPortNumber != 0 ) {
-                if ( !tlsCert.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename, srvCertPassphraseFilename, signalRPortNumber, out srvCertNotAfterDateUTC) ) {
+                if ( !tlsCert.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, signalRPortNumber, out srvCertNotAfterDateUTC) ) {
                     throw new TLSCertificateException($"Certificate {srvCertSubjectName} could not be installed.");
                 }
             }
@@ -164,7 +164,6 @@ namespace NoahServerService.TLS
             else {
                 Info($"{filename} not found*");
                 Info($"Creating root certificate {subjectName} in {filename}...");
-                filename = filename.Decrypt(rootPassphraseFilename);
                 return GenerateAndSaveRootCertificate(subjectName, filename, rootPassphraseFilename);
             }
 
@@ -242,8 +241,8 @@ namespace NoahServerService.TLS
                 AsymmetricKeyParameter privateKey = null;
                 var certificate = GenerateCACertificate(subjectName, ref privateKey);
                 // When the "Password" registry value is absent, the PKCS#12 file is exported with
-                // an empty SecureString password.
-                var password = (GetRegKey("Password") == null) ? new SecureString() : GetRegKey("Password");
+                // the passphrase that its readers open it with.
+                var password = (GetRegKey("Password") == null) ? rootPassphraseFilename.ReadPassphrase() : GetRegKey("Password");
                 Info("filename : " + filename );
                 File.WriteAllBytes(filename, certificate.Export(X509ContentType.Pkcs12, password));
 
@@ -258,7 +257,7 @@ namespace NoahServerService.TLS
         private static void GenerateAndSaveServerCertificate ( string subjectName, string filename, string rootSubjectName, AsymmetricKeyParameter caPrivateKey, string srvCertPassphraseFilename )
         {
                 var certificate = GenerateServerCertificate(subjectName, rootSubjectName, caPrivateKey);
-                var password = (GetRegKey("Password") == null) ? new SecureString() : GetRegKey("Password");
+                var password = (GetRegKey("Password") == null) ? srvCertPassphraseFilename.ReadPassphrase() : GetRegKey("Password");
                 // Updates the expiry date the renewal timer compares against, so the new date
                 // applies before the certificate is bound.
                 SrvCertNotAfterDateUTC = certificate.NotAfter.ToUniversalTime();
@@ -307,7 +306,7 @@ namespace NoahServerService.TLS
             var issuerKeyPair = subjectKeyPair;
 
             // selfsign certificate
-            var certificate = certificateGenerator.Generate(issuerKeyPair.Private, random);
+            var certificate = certificateGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", issuerKeyPair.Private, random));
             CaPrivateKey = issuerKeyPair.Private;
 
             // correcponding private key
@@ -332,9 +331,9 @@ namespace NoahServerService.TLS
             Debug.Assert(!x509.HasPrivateKey);
             using ( var prov = new RSACryptoServiceProvider() ) {
                 prov.ImportParameters(rsa);
-                // x509 keeps its own handle to the key after prov is disposed, and a private key
-                // is required later by the PKCS#12 export.
-                x509.PrivateKey = prov;
+                // The copy keeps its own handle to the key after prov is disposed, and a private
+                // key is required later by the PKCS#12 export.
+                x509 = x509.CopyWithPrivateKey(prov);
             }
 
             return x509;
@@ -380,7 +379,7 @@ namespace NoahServerService.TLS
             certificateGenerator.SetPublicKey(subjectKeyPair.Public);
 
             // Generating the Certificate
-            var certificate = certificateGenerator.Generate(issuerPrivKey, random);
+            var certificate = certificateGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", issuerPrivKey, random));
 
             // corresponding private key
             PrivateKeyInfo info = PrivateKeyInfoFactory.CreatePrivateKeyInfo(subjectKeyPair.Private);
@@ -402,7 +401,7 @@ namespace NoahServerService.TLS
             Debug.Assert(!x509.HasPrivateKey);
             using ( var prov = new RSACryptoServiceProvider() ) {
                 prov.ImportParameters(rsa);
-                x509.PrivateKey = prov;
+                x509 = x509.CopyWithPrivateKey(prov);
             }
 
             return x509;
@@ -411,15 +410,16 @@ namespace NoahServerService.TLS
         private static void StartRenewalTimer(string rootSubjectName, string rootFilename, string rootPassphraseFilename, string srvCertSubjectName, string srvCertFilename, string srvCertPassphraseFilename, ushort restPortNumber, ushort signalRPortNumber) 
         {
             // 24 hours × 3600 × 1000 = 86,400,000 ms, which fits in an int. Any existing timer is
-            // replaced without being stopped.
+            // stopped first, so a renewal does not leave two timers checking the same certificate.
+            renewalTimer?.Stop();
             renewalTimer = new TLSCertRenewTimer(srvCertRenewBeforeExpireDays, rootSubjectName, rootFilename, rootPassphraseFilename, srvCertSubjectName, srvCertFilename, srvCertPassphraseFilename, restPortNumber, signalRPortNumber, srvCertRenewTimerIntervalHours * 3600 * 1000);
             renewalTimer.Start();
         }
 
         internal static void StopRenewalTimer()
         {
-            // Throws NullReferenceException if no timer was ever started.
-            renewalTimer.Stop();
+            // No timer runs when the certificate was not made by the private root CA.
+            renewalTimer?.Stop();
         }
     }
 }

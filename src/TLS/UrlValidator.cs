@@ -70,12 +70,7 @@ namespace NoahServerService.TLS
                 return new UrlReservation[0];
             }
 
-            var blocks = output.SplitIntoBlocks();
-            return
-                (from block in blocks
-                 let reservation = UrlReservation.Parse(block)
-                 where reservation != null
-                 select reservation).ToArray();
+            return output.ParseUrlReservations().ToArray();
         }
 
         async static Task<bool> ReservePort ( ushort port, bool ssl = true )
