@@ -106,13 +106,13 @@ namespace NoahServerService
                     //
 
                     //
-                    // First fetch the private internal class: 
-                    // System.Configuration.ClientConfigPaths
+                    // First fetch the private nested enum of the init states:
+                    // System.Configuration.ConfigurationManager.InitState
                     //
                     FieldInfo[] fiItems = null;
                     // This reaches into framework internals by reflection, so every lookup can
                     // return null on another runtime, and each result is checked before use.
-                    Type t = typeof(System.Configuration.ConfigurationManager).GetNestedType("ClientConfigPaths", BindingFlags.NonPublic);
+                    Type t = typeof(System.Configuration.ConfigurationManager).GetNestedType("InitState", BindingFlags.NonPublic);
                     if (t != null)
                     {
                         fiItems = t.GetFields();
@@ -127,9 +127,9 @@ namespace NoahServerService
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
                     if ((fiInit != null) && (fiSet != null) && (fiItems != null))
                     {
-                        // The init state is set from the second static field of ClientConfigPaths
-                        // and the config system is cleared, so the next access re-reads the file
-                        // set in APP_CONFIG_FILE.
+                        // The init state is set to the second field of InitState (NotStarted, after
+                        // value__) and the config system is cleared, so the next access re-reads the
+                        // file set in APP_CONFIG_FILE.
                         fiInit.SetValue(null, fiItems[1].GetValue(null));
                         fiSet.SetValue(null, null);
                     }
@@ -361,8 +361,10 @@ namespace NoahServerService
         {
             try
             {
-                ServiceController service = new ServiceController(ServerPrefs.ServerServiceName);
-                service.Stop();
+                using (ServiceController service = new ServiceController(ServerPrefs.ServerServiceName))
+                {
+                    service.Stop();
+                }
             }
             catch (Exception ex)
             {
