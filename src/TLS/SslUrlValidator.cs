@@ -120,7 +120,7 @@ namespace NoahServerService.TLS
         internal bool ApplyPublicCAServerCert ( string friendlyName, ushort port )
         {
             try {
-                var certificate = FindCertificateByFriendlyName(StoreName.TrustedPublisher, friendlyName);
+                var certificate = FindCertificateByFriendlyName(StoreName.My, friendlyName);
                 BindCertificate(certificate.Thumbprint, port);
             }
             catch ( InstallationException ) {
@@ -196,7 +196,7 @@ namespace NoahServerService.TLS
 
         /// <summary>
         /// Returns true if the certificate was already installed or was installed now. Returns
-        /// false if loading or installing failed, and the cause is swallowed.
+        /// false if loading or installing failed, and the cause is logged.
         /// </summary>
         private bool TryInstallCert ( string friendlyName, string filename, string passphraseFilename, StoreName storeName, out X509Certificate2 certificate )
         {
@@ -209,8 +209,8 @@ namespace NoahServerService.TLS
                 try {
                     if ( storeName == StoreName.TrustedPublisher ) {
                         // For TrustedPublisher the certificate is loaded with PersistKeySet and
-                        // the source file is kept. For other stores it is loaded with default
-                        // flags and the file is deleted after installing.
+                        // the source file is kept. For other stores its key is loaded exportable
+                        // and kept as a machine key, and the file is deleted after installing.
                         certificate = (X509Certificate2)LoadCertificate(friendlyName, filename, passphraseFilename, false);
 
                         InstallCertificate(certificate, storeName);
@@ -224,9 +224,10 @@ namespace NoahServerService.TLS
                         System.IO.File.Delete(filename);
                     }
                 }
-                catch ( Exception ) {
-                    // Any load, install or delete failure ends here, and certificate may still be
-                    // set to the loaded but uninstalled certificate.
+                catch ( Exception ex ) {
+                    // Any load, install or delete failure ends here and is logged, and certificate
+                    // may still be set to the loaded but uninstalled certificate.
+                    Error(ex);
                     return false;
                 }
             }
@@ -278,7 +279,7 @@ namespace NoahServerService.TLS
 
             var certificate =
                     exportable ?
-                        new X509Certificate2(filename, passphraseFilename.ReadPassphrase()) :
+                        new X509Certificate2(filename, passphraseFilename.ReadPassphrase(), X509KeyStorageFlags.Exportable | X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet) :
                         new X509Certificate2(filename, passphraseFilename.ReadPassphrase(), X509KeyStorageFlags.PersistKeySet);
             // Only an exact "CN=<subjectName>" subject is accepted. Any additional RDN makes the
             // comparison fail.

@@ -66,10 +66,10 @@ namespace NoahServerService.TLS
 
                     if ( daysTillExpire < 0 )
                     {
-                        // TickCount is the number of milliseconds since boot. For the first
-                        // 600,000 ms (10 minutes) renewal of an expired certificate is skipped
-                        // until a later tick.
-                        if ( Environment.TickCount < 600000 )
+                        // TickCount is the number of milliseconds since boot, read unsigned so that
+                        // it does not turn negative after about 25 days. For the first 600,000 ms
+                        // (10 minutes) renewal of an expired certificate is skipped until a later tick.
+                        if ( (uint)Environment.TickCount < 600000 )
                         {
                             return;
                         }

@@ -182,7 +182,7 @@ namespace NoahServerService.TLS
                 throw new FileNotFoundException($"No such file: {filename}", filename);
 
             var certificate = exportable ?
-                                new X509Certificate2(filename, passphraseFilename.ReadPassphrase()) :
+                                new X509Certificate2(filename, passphraseFilename.ReadPassphrase(), X509KeyStorageFlags.Exportable) :
                                 new X509Certificate2(filename, passphraseFilename.ReadPassphrase(), X509KeyStorageFlags.PersistKeySet);
 
             // Same subject and private-key checks as in SslUrlValidator.LoadCertificate, except

@@ -52,7 +52,7 @@ namespace NoahServerService.Tests
         [Fact]
         public void ExpiredCertificateIsRenewedAfterTenMinutesOfUptime()
         {
-            Assert.Equal(Environment.TickCount >= 600000, RenewedAfterTick(DateTime.UtcNow.AddDays(-1)));
+            Assert.Equal((uint)Environment.TickCount >= 600000, RenewedAfterTick(DateTime.UtcNow.AddDays(-1)));
         }
 
         [Fact]
