@@ -359,17 +359,8 @@ namespace NoahServerService
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void StopThread()
         {
-            try
-            {
-                using (ServiceController service = new ServiceController(ServerPrefs.ServerServiceName))
-                {
-                    service.Stop();
-                }
-            }
-            catch (Exception ex)
-            {
-                EventLogger.NoahServerEventLog.WriteEntry("ServiceController Stop Error: " + ex);
-            }
+            // Failures go to the event log as "ServiceController Stop Error".
+            new SystemEvent.Events.EventSystem().StopService();
         }
 
         /// <summary>
