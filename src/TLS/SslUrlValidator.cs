@@ -55,10 +55,10 @@ namespace NoahServerService.TLS
         /// </summary>
         internal bool IsBound( ushort port )
         {
-            Func<SslEntry, bool> isPortReserved = x =>
+            Func<SslEntry, bool> isPortBound = x =>
                  x.IpPort.EndsWith($":{port}") || x.IpPort.EndsWith($":{port}/");
 
-            if ( !sslEntries.Any(isPortReserved) ) {
+            if ( !sslEntries.Any(isPortBound) ) {
                 return false;
             }
 
@@ -293,19 +293,19 @@ namespace NoahServerService.TLS
 
         private static X509Certificate2 FindCertificateByThumbprint ( StoreName storeName, string thumbprint )
         {
-            using ( var my = OpenStore(storeName, StoreLocation.LocalMachine) ) {
-                var certificate = my.Certificates
+            using ( var store = OpenStore(storeName, StoreLocation.LocalMachine) ) {
+                var certificate = store.Certificates
                     .Cast<X509Certificate2>()
                     .FirstOrDefault(x => x.Thumbprint == thumbprint);
 
                 if ( certificate != null )
                     return certificate;
 
-                var x = new InstallationException($@"The certificate with thumbprint ""{thumbprint}"" was not found in the LocalMachine\{my.Name} certificate store");
-                ErrorAndThrow(x);
+                var exception = new InstallationException($@"The certificate with thumbprint ""{thumbprint}"" was not found in the LocalMachine\{store.Name} certificate store");
+                ErrorAndThrow(exception);
                 // ErrorAndThrow is expected to throw. This throw only satisfies the compiler's
                 // return-path check.
-                throw x;
+                throw exception;
             }
         }
 
@@ -315,17 +315,17 @@ namespace NoahServerService.TLS
         /// </summary>
         private static X509Certificate2 FindCertificateByFriendlyName ( StoreName storeName, string friendlyName )
         {
-            using ( var my = OpenStore(storeName, StoreLocation.LocalMachine) ) {
-                var certificate = my.Certificates
+            using ( var store = OpenStore(storeName, StoreLocation.LocalMachine) ) {
+                var certificate = store.Certificates
                     .Cast<X509Certificate2>()
                     .FirstOrDefault(x => x.FriendlyName == friendlyName);
 
                 if ( certificate != null )
                     return certificate;
 
-                var x = new InstallationException($@"The certificate with name ""{friendlyName}"" was not found in the LocalMachine\{my.Name} certificate store");
-                ErrorAndThrow(x);
-                throw x;
+                var exception = new InstallationException($@"The certificate with name ""{friendlyName}"" was not found in the LocalMachine\{store.Name} certificate store");
+                ErrorAndThrow(exception);
+                throw exception;
             }
         }
 

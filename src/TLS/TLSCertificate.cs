@@ -150,9 +150,9 @@ namespace NoahServerService.TLS
             CheckOrCreateServerCert(srvSubjectName, srvCertFilename, rootSubjectName, privateKey, srvCertPassphraseFilename, forceCreate || !isAlreadyRootCertExist);
         }
 
-        private static AsymmetricKeyParameter GetOrCreateRootCert ( string subjectName, string filename, string rootPassphraseFilename, out bool generated )
+        private static AsymmetricKeyParameter GetOrCreateRootCert ( string subjectName, string filename, string rootPassphraseFilename, out bool alreadyExisted )
         {
-            generated = false;
+            alreadyExisted = false;
 
             if ( File.Exists(filename) ) {
                 Info($"{filename} found.");
@@ -172,7 +172,7 @@ namespace NoahServerService.TLS
             // The root key is converted to BouncyCastle form so it can sign server certificates.
             AsymmetricKeyParameter privateKey = TransformRSAPrivateKey(certificate.PrivateKey);
 
-            generated = true;
+            alreadyExisted = true;
             return privateKey;
         }
 
