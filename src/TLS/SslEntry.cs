@@ -38,7 +38,7 @@ namespace NoahServerService.TLS
         /// </summary>
         public static SslEntry Parse(string block)
         {
-            var x = new SslEntry();
+            var entry = new SslEntry();
 
             // Lines are trimmed so the prefix checks below match regardless of netsh's leading
             // indentation.
@@ -46,19 +46,18 @@ namespace NoahServerService.TLS
 
             var ipPortLine = lines.FirstOrDefault(line => line.StartsWith(IpPortLineStart));
             if ( ipPortLine == null )
-                return x;
+                return entry;
 
-            x.IpPort = ParseIpPort(ipPortLine);
+            entry.IpPort = ParseIpPort(ipPortLine);
             // If the block has no "Certificate Hash" line, the null line reaches ParseCertHash and
             // its Substring call throws.
-            x.CertificateHash = ParseCertHash(lines.FirstOrDefault(line => line.StartsWith(CertHashLineStart)));
+            entry.CertificateHash = ParseCertHash(lines.FirstOrDefault(line => line.StartsWith(CertHashLineStart)));
 
-            string aa = lines.FirstOrDefault(line => line.StartsWith(AppIdLineStart));
             // A missing "Application ID" line or a malformed GUID makes ParseAppId throw, so the
             // whole Parse call fails.
-            x.ApplicationId = ParseAppId(aa);
+            entry.ApplicationId = ParseAppId(lines.FirstOrDefault(line => line.StartsWith(AppIdLineStart)));
 
-            return x;
+            return entry;
         }
 
         /// <summary>

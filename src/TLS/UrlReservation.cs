@@ -20,8 +20,8 @@ namespace NoahServerService.TLS
 
             var lines = text.RemoveAllEmptyLines().SplitLines().Select(line => line.Trim()).ToArray();
 
-            var urlreservation = lines.FirstOrDefault(line => line.StartsWith(ReservedURLLineStart));
-            if ( string.IsNullOrEmpty(urlreservation) )
+            var reservedUrlLine = lines.FirstOrDefault(line => line.StartsWith(ReservedURLLineStart));
+            if ( string.IsNullOrEmpty(reservedUrlLine) )
                 return null;
 
             var userline = lines.FirstOrDefault(line => line.StartsWith(UserLineStart));
@@ -29,7 +29,7 @@ namespace NoahServerService.TLS
             reservation.Listen = ParseListen(lines.FirstOrDefault(line => line.StartsWith(ListenLineStart)));
             reservation.Delegate = ParseDelegate(lines.FirstOrDefault(line => line.StartsWith(DelegateLineStart)));
             reservation.User = ParseUser(userline);
-            reservation.Url = ParseUrl(urlreservation);
+            reservation.Url = ParseUrl(reservedUrlLine);
 
             return reservation;
         }
