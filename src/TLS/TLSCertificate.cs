@@ -80,13 +80,13 @@ namespace NoahServerService.TLS
 
         private static void BindPrivCACert ( string rootSubjectName, string rootFilename, string rootPassphraseFilename, string srvCertSubjectName, string srvCertFilename, string srvCertPassphraseFilename, ushort restPortNumber, ushort signalRPortNumber )
         {
-            var tlsCert = new SslUrlValidator();
-            if ( !tlsCert.LoadRootCert(rootSubjectName, rootFilename.Decrypt(rootPassphraseFilename), rootPassphraseFilename) ) {
+            var validator = new SslUrlValidator();
+            if ( !validator.LoadRootCert(rootSubjectName, rootFilename.Decrypt(rootPassphraseFilename), rootPassphraseFilename) ) {
                 throw new TLSCertificateException($"Root certificate {rootSubjectName} could not be installed.");
             }
             // The renewal timer is started only after the REST port binds successfully. The expiry
             // date stored is taken from the certificate just bound.
-            if ( !tlsCert.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, restPortNumber, out srvCertNotAfterDateUTC) ) {
+            if ( !validator.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, restPortNumber, out srvCertNotAfterDateUTC) ) {
                 throw new TLSCertificateException($"Certificate {srvCertSubjectName} could not be installed.");
             }
 
@@ -96,7 +96,7 @@ namespace NoahServerService.TLS
             // A signalR port of 0 means no second endpoint. Otherwise the same server certificate
             // is bound there too, and srvCertNotAfterDateUTC is overwritten with the same date.
             if ( signalRPortNumber != 0 ) {
-                if ( !tlsCert.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, signalRPortNumber, out srvCertNotAfterDateUTC) ) {
+                if ( !validator.ApplyPrivCAServerCert(srvCertSubjectName, srvCertFilename.Decrypt(srvCertPassphraseFilename), srvCertPassphraseFilename, signalRPortNumber, out srvCertNotAfterDateUTC) ) {
                     throw new TLSCertificateException($"Certificate {srvCertSubjectName} could not be installed.");
                 }
             }
@@ -104,12 +104,12 @@ namespace NoahServerService.TLS
 
         private static void BindPublicCACert ( string friendlyName, ushort restPortNumber, ushort signalRPortNumber )
         {
-            var tlsCert = new SslUrlValidator();
-            if ( !tlsCert.ApplyPublicCAServerCert(friendlyName, restPortNumber) ) {
+            var validator = new SslUrlValidator();
+            if ( !validator.ApplyPublicCAServerCert(friendlyName, restPortNumber) ) {
                 throw new TLSCertificateException($"Certificate {friendlyName} could not be installed.");
             }
             if ( signalRPortNumber != 0 ) {
-                if ( !tlsCert.ApplyPublicCAServerCert(friendlyName, signalRPortNumber) ) {
+                if ( !validator.ApplyPublicCAServerCert(friendlyName, signalRPortNumber) ) {
                     throw new TLSCertificateException($"Certificate {friendlyName} could not be installed.");
                 }
             }
